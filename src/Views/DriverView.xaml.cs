@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace BastionFirewall.Views;
+
+public partial class DriverView : UserControl
+{
+    /// <summary>
+    /// Loads the XAML layout; this view has no code-behind logic.
+    /// </summary>
+    public DriverView()
+    {
+        InitializeComponent();
+    }
+}
