@@ -310,8 +310,8 @@ namespace BastionFirewall.ViewModels
             var ok = Views.DialogService.Confirm(
                 "安装驱动",
                 content,
-                primaryText: "安装驱动",
-                dangerPrimary: false,
+                okText: "安装驱动",
+                danger: false,
                 cancelText: "取消");
             if (!ok) return;
 
@@ -343,8 +343,8 @@ namespace BastionFirewall.ViewModels
                 "启动内核驱动 BastionFw。\n" +
                 "启动后设备 \\\\.\\BastionFw 应可用，随后会自动同步当前配置。\n\n" +
                 "确定启动吗？",
-                primaryText: "启动驱动",
-                dangerPrimary: false,
+                okText: "启动驱动",
+                danger: false,
                 cancelText: "取消");
             if (!ok) return;
 
@@ -372,8 +372,8 @@ namespace BastionFirewall.ViewModels
                 "已建立的连接不受影响。\n\n" +
                 "如果只是临时放开访问，建议使用顶栏「停止防护」。\n\n" +
                 "确定停止驱动吗？",
-                primaryText: "停止驱动",
-                dangerPrimary: true,
+                okText: "停止驱动",
+                danger: true,
                 cancelText: "取消");
             if (!ok) return;
 
@@ -400,8 +400,8 @@ namespace BastionFirewall.ViewModels
                 "卸载将停止并删除内核驱动服务 BastionFw。\n" +
                 "卸载后防护完全不可用，需要重新安装才能使用。\n\n" +
                 "确定卸载驱动吗？",
-                primaryText: "卸载驱动",
-                dangerPrimary: true,
+                okText: "卸载驱动",
+                danger: true,
                 cancelText: "取消");
             if (!ok) return;
 

@@ -517,7 +517,7 @@ namespace BastionFirewall.ViewModels
             {
                 // Keeps the collector in its current running state. ConfigureAwait(true) returns
                 // to the UI thread for the notification and the IsBusy reset.
-                await _services.ApplyCollectorConfigAsync(cfg!, keepRunning: _services.Collector.IsRunning).ConfigureAwait(true);
+                await _services.ApplyCollectorConfigAsync(cfg!, startNow: _services.Collector.IsRunning).ConfigureAwait(true);
                 OnPropertyChanged(nameof(CollectorCodePreview));
             }
             finally
@@ -540,7 +540,7 @@ namespace BastionFirewall.ViewModels
             IsBusy = true;
             try
             {
-                await _services.StartCollectorAsync(persist: true, userInitiated: true).ConfigureAwait(true);
+                await _services.StartCollectorAsync(persistEnabled: true, notify: true).ConfigureAwait(true);
                 RefreshCollectorStatus();
             }
             finally
@@ -554,7 +554,7 @@ namespace BastionFirewall.ViewModels
             IsBusy = true;
             try
             {
-                await _services.StopCollectorAsync(persist: true, userInitiated: true).ConfigureAwait(true);
+                await _services.StopCollectorAsync(persistEnabled: true, notify: true).ConfigureAwait(true);
                 RefreshCollectorStatus();
             }
             finally

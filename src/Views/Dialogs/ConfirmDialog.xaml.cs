@@ -90,9 +90,8 @@ public partial class ConfirmDialog : Window
     }
 
     /// <summary>
-    /// While CanClose is false every close request is cancelled, including Escape, Ok, Cancel and
-    /// the header close button, so the owner must set it back to true before the dialog can go
-    /// away.
+    /// While CanClose is false every close request is cancelled (Escape, Alt+F4, Cancel and the
+    /// header close button); Ok sets it back to true, so Ok always closes the dialog.
     /// </summary>
     protected override void OnClosing(CancelEventArgs e)
     {
@@ -110,6 +109,7 @@ public partial class ConfirmDialog : Window
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
         // Setting DialogResult is only allowed when the window was opened with ShowDialog.
+        CanClose = true;
         DialogResult = true;
         Close();
     }
