@@ -231,7 +231,6 @@ public sealed class HttpCollector : IDisposable
     /// <summary>把地址加入白名单（来源 1），返回规范化的地址文本与结果 added / duplicate / ignored。</summary>
     private (string Ip, string Result) Collect(IPAddress? address)
     {
-        if (address != null && address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
         var ip = address?.ToString() ?? string.Empty;
         bool publicOnly;
         lock (_gate) publicOnly = _publicOnly;
