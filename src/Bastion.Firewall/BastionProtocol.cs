@@ -20,6 +20,7 @@ public static class BastionIoctl
     public static readonly uint SetConfig = Code(0x802);
     public static readonly uint AddIps = Code(0x803);
     public static readonly uint DelIps = Code(0x804);
+    /// <summary>请求为一个 uint 名单类型。</summary>
     public static readonly uint ClearList = Code(0x805);
     public static readonly uint GetListCounts = Code(0x806);
     public static readonly uint PortOp = Code(0x807);
@@ -79,6 +80,13 @@ public struct BastionIpEntry
 public struct BastionIpBatchHeader
 {
     public uint ListType;
+    public uint Count;
+}
+
+/// <summary>SET_LOCAL_IPS 的请求头，后接 Count 个 BastionIpKey（至多 MaxLocalIps 个）。</summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct BastionLocalIpsHeader
+{
     public uint Count;
 }
 

@@ -911,7 +911,7 @@ public sealed class DashboardViewModel : ObservableObject, IPageViewModel, IDisp
 
     {
 
-        RequestRefreshRecent();
+        UiThread.Post(RequestRefreshRecent);
 
     }
 
