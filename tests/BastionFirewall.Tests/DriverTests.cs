@@ -39,6 +39,169 @@ public class DriverTests
     private static BastionEvent Event(string ip, uint type, uint reason) =>
         new() { Type = type, Reason = reason, Key = BastionIpKey.From(IPAddress.Parse(ip)), LocalPort = 3389, RemotePort = 50000 };
 
+    /// <summary>Installs and starts the stand-in driver through the app, as the Driver page does.</summary>
+    private static async Task<AppServices> StartDriverAsync()
+    {
+        var services = AppServices.Create();
+        await services.InitializeAsync();
+        var install = await services.InstallDriverAsync(MakeSysFile(), false);
+        Assert.True(install.Success, install.Message);
+        var start = await services.StartDriverAsync();
+        Assert.True(start.Success, start.Message);
+        return services;
+    }
+
+    private static async Task RemoveDriverAsync(AppServices services)
+    {
+        await services.UninstallDriverAsync();
+        File.Delete(AppPaths.InstalledDriverPath);
+    }
+
+    [Fact]
+    public async Task InstallAndStart_MakeTheDriverReady_AndTheFullSyncLeavesTheStoreInTheDevice()
+    {
+        var services = await StartDriverAsync();
+        try
+        {
+            Assert.True(services.DriverReady);
+            Assert.Equal("配置已同步到驱动。", services.LastSyncMessage);
+            var driver = services.Driver;
+            var counts = Device(driver, c => c.GetListCounts());
+            Assert.Equal((services.Store.WhitelistCount, services.Store.BlacklistCount), ((int)counts.WhitelistCount, (int)counts.BlacklistCount));
+            var ports = Device(driver, c => c.GetPorts());
+            Assert.Equal(services.Store.SnapshotPorts().Select(p => p.Port).Order(), ports.AllowedPorts);
+            Assert.Equal(services.Store.SnapshotHoneypots().Order(), ports.HoneypotPorts);
+            Assert.Equal(services.Store.Settings.Policy.ToBastionConfig(services.PolicyEnabled), Device(driver, c => c.GetConfig()));
+            Assert.Contains(services.Logs.SnapshotOperations(), o => o.Action == "同步配置");
+        }
+        finally
+        {
+            await RemoveDriverAsync(services);
+        }
+    }
+
+    [Fact]
+    public async Task StartingAndStoppingProtection_SetsPolicyEnabledInTheDevice()
+    {
+        var services = await StartDriverAsync();
+        try
+        {
+            var start = await services.StartPolicyAsync();
+            Assert.True(start.Success, start.Message);
+            Assert.True(services.PolicyEnabled);
+            Assert.Equal(1u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
+
+            var stop = await services.StopPolicyAsync();
+            Assert.True(stop.Success, stop.Message);
+            Assert.False(services.PolicyEnabled);
+            Assert.Equal(0u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
+        }
+        finally
+        {
+            await RemoveDriverAsync(services);
+        }
+    }
+
+    [Fact]
+    public async Task StoppingOrUninstallingTheDriver_EndsReadinessAndProtection()
+    {
+        var services = await StartDriverAsync();
+        try
+        {
+            Assert.True((await services.StartPolicyAsync()).Success);
+            Assert.True((await services.StopDriverAsync()).Success);
+            Assert.False(services.DriverReady);
+            Assert.False(services.PolicyEnabled);
+            Assert.False(services.Events.IsRunning);
+            var refused = await services.StartPolicyAsync();
+            Assert.False(refused.Success);
+            Assert.Equal("驱动未运行或设备不可用，请先在「驱动管理」启动驱动。", refused.Message);
+
+            Assert.True((await services.StartDriverAsync()).Success);
+            Assert.True((await services.StartPolicyAsync()).Success);
+            var removed = await services.UninstallDriverAsync();
+            Assert.True(removed.Success, removed.Message);
+            Assert.False(services.DriverReady);
+            Assert.False(services.PolicyEnabled);
+            Assert.False(services.DriverState.ServiceInstalled);
+        }
+        finally
+        {
+            await RemoveDriverAsync(services);
+        }
+    }
+
+    [Fact]
+    public async Task AnAddressAddedToTheWhitelist_ReachesTheDevice()
+    {
+        var services = await StartDriverAsync();
+        const string ip = "198.51.100.44";
+        try
+        {
+            var before = Device(services.Driver, c => c.GetListCounts()).WhitelistCount;
+            services.Store.AddIps(1, new[] { ip });
+            var after = await WaitFor(() => Device(services.Driver, c => c.GetListCounts()).WhitelistCount, n => n == before + 1);
+            Assert.Equal(before + 1, after);
+
+            services.Store.RemoveIps(1, new[] { ip });
+            Assert.Equal(before, await WaitFor(() => Device(services.Driver, c => c.GetListCounts()).WhitelistCount, n => n == before));
+        }
+        finally
+        {
+            services.Store.RemoveIps(1, new[] { ip });
+            await RemoveDriverAsync(services);
+        }
+    }
+
+    [Fact]
+    public async Task AnAutoBlacklistEvent_LandsInTheBlacklistAndTheLogs_ExceptForAProtectedAddress()
+    {
+        var services = await StartDriverAsync();
+        const string ip = "203.0.113.77";
+        try
+        {
+            Assert.True(services.Events.IsRunning);
+            BastionDeviceStandIn.QueueEvent(Event("127.0.0.1", 5, 3));
+            BastionDeviceStandIn.QueueEvent(Event(ip, 5, 3));
+
+            var record = await WaitFor(() => services.Store.SnapshotBlacklist().FirstOrDefault(r => r.Ip == ip), r => r != null);
+            Assert.NotNull(record);
+            Assert.Equal(2u, record.Source);
+            Assert.Contains(services.Logs.SnapshotOperations(), o => o.Action == "自动拉黑" && o.Target == ip);
+            Assert.Contains(services.Logs.SnapshotBlocks(), b => b.Ip == ip && b.Type == 5);
+            Assert.Contains(services.Logs.SnapshotBlocks(), b => b.Ip == "127.0.0.1");
+            Assert.DoesNotContain(services.Store.SnapshotBlacklist(), r => r.Ip == "127.0.0.1");
+            Assert.DoesNotContain(services.Logs.SnapshotOperations(), o => o.Action == "自动拉黑" && o.Target == "127.0.0.1");
+        }
+        finally
+        {
+            services.Store.RemoveIps(0, new[] { ip });
+            await RemoveDriverAsync(services);
+        }
+    }
+
+    [Fact]
+    public async Task StartingAServiceWhoseDriverFileIsMissing_FailsWithTheReason()
+    {
+        var services = AppServices.Create();
+        await services.InitializeAsync();
+        try
+        {
+            Assert.True((await services.InstallDriverAsync(MakeSysFile(), false)).Success);
+            File.Delete(AppPaths.InstalledDriverPath);
+
+            var start = await services.StartDriverAsync();
+
+            Assert.False(start.Success);
+            Assert.Contains(new Win32Exception(2).Message, start.Message);
+            Assert.False(services.DriverReady);
+        }
+        finally
+        {
+            await RemoveDriverAsync(services);
+        }
+    }
+
     [Fact]
     public async Task FullSync_SendsEveryBatch_ReplacesOldLists_AndHandsOverEventsReadBetweenBatches()
     {
@@ -132,22 +295,16 @@ public class DriverTests
     [Fact]
     public async Task EventPump_StopsAndReportsWhenReadsKeepFailing()
     {
-        var services = AppServices.Create();
+        using var logs = new LogStore();
+        using var pump = new EventPump(new DriverService(), logs);
         string? reason = null;
-        void OnFailed(string r) => reason = r;
-        services.Events.PollFailed += OnFailed;
-        try
-        {
-            services.Events.Start();   // no driver: every READ_EVENTS fails
-            Assert.True(services.Events.IsRunning);
-            await WaitFor(() => services.Events.IsRunning, running => !running);
-            Assert.False(services.Events.IsRunning);
-            Assert.Contains(new Win32Exception(2).Message, reason);
-        }
-        finally
-        {
-            services.Events.PollFailed -= OnFailed;
-            services.Events.Stop();
-        }
+        pump.PollFailed += r => reason = r;
+
+        pump.Start();   // no driver: every READ_EVENTS fails
+        Assert.True(pump.IsRunning);
+        await WaitFor(() => reason, r => r != null);
+
+        Assert.Contains(new Win32Exception(2).Message, reason);
+        Assert.False(pump.IsRunning);
     }
 }
