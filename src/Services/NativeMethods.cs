@@ -3,8 +3,9 @@ using System.Runtime.InteropServices;
 namespace BastionFirewall.Services;
 
 /// <summary>
-/// 本程序直接调用的 Windows API：服务控制管理器（advapi32）。
-/// 结构与常量见 NativeMethods.Types.cs。
+/// Windows API declarations of the services: the service control manager (advapi32; its structs and
+/// constants are in NativeMethods.Types.cs) and the TCP table (iphlpapi; the TCP row structs are beside
+/// ConnectionService).
 /// </summary>
 internal static partial class NativeMethods
 {
@@ -43,4 +44,16 @@ internal static partial class NativeMethods
     [DllImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool CloseServiceHandle(IntPtr hSCObject);
+
+    /// <summary>
+    /// iphlpapi GetExtendedTcpTable: fills <paramref name="pTcpTable"/> with a MIB_TCPTABLE_OWNER_PID (AF_INET) or
+    /// MIB_TCP6TABLE_OWNER_PID (AF_INET6) for TCP_TABLE_OWNER_PID_ALL; returns ERROR_INSUFFICIENT_BUFFER and the size needed
+    /// when the buffer is too small.
+    /// </summary>
+    [DllImport("iphlpapi.dll")]
+    internal static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref int pdwSize, bool bOrder, int ulAf, int tableClass, int reserved);
+
+    /// <summary>iphlpapi SetTcpEntry: with state DELETE_TCB (12) ends the IPv4 connection; returns a Win32 error code.</summary>
+    [DllImport("iphlpapi.dll")]
+    internal static extern uint SetTcpEntry(ref MibTcpRow pTcpRow);
 }
