@@ -90,9 +90,8 @@ public partial class ConfirmDialog : Window
     }
 
     /// <summary>
-    /// While CanClose is false every close request is cancelled, including Escape, Ok, Cancel and
-    /// the header close button, so the owner must set it back to true before the dialog can go
-    /// away.
+    /// While CanClose is false every close request is cancelled (Escape, Cancel, the header close
+    /// button) except OK, which sets it back to true before closing.
     /// </summary>
     protected override void OnClosing(CancelEventArgs e)
     {
@@ -109,6 +108,7 @@ public partial class ConfirmDialog : Window
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
+        CanClose = true;
         // Setting DialogResult is only allowed when the window was opened with ShowDialog.
         DialogResult = true;
         Close();
