@@ -1,3 +1,5 @@
+using System.Net;
+using Bastion.Firewall;
 using BastionFirewall.Services;
 
 namespace BastionFirewall.Tests;
@@ -24,6 +26,57 @@ public sealed class TrafficMonitorTests
         {
             monitor.Stop();
             monitor.Updated -= Handler;
+        }
+    }
+
+    /// <summary>Moves the stand-in device's counters as traffic would: each queued event is one packet.</summary>
+    private static void Traffic(uint type, uint direction, int packets)
+    {
+        for (var i = 0; i < packets; i++)
+            BastionDeviceStandIn.QueueEvent(new BastionEvent { Type = type, Direction = direction, Key = BastionIpKey.From(IPAddress.Parse("198.51.100.20")) });
+    }
+
+    [Fact]
+    public async Task DriverCounters_BecomeRatesAndTotals_UnavailableOnceStopped()
+    {
+        var driver = AppServices.Create().Driver;
+        var sys = Path.Combine(TestEnvironment.DataDir, "BastionFw-traffic.sys");
+        File.WriteAllBytes(sys, new byte[] { 0x4D, 0x5A });
+        Assert.True(driver.Install(sys, false).Success);
+        try
+        {
+            Assert.True(driver.Start().Success);
+            using var monitor = new TrafficMonitor(driver);
+            TrafficSnapshot? first = null, moved = null;
+            await SampleAsync(monitor, 2, n =>
+            {
+                if (n == 2) { moved = monitor.GetSnapshot(); return; }
+                first = monitor.GetSnapshot();
+                Traffic(6, 0, 480);   // 480 packets in, 20 of them blocked below, 300 out
+                Traffic(1, 0, 20);
+                Traffic(6, 1, 300);
+            });
+
+            Assert.True(first!.DriverAvailable);
+            Assert.Equal(0, first.InboundPps);
+            Assert.True(moved!.DriverAvailable);
+            Assert.Equal((500ul, 300ul, 20ul, 20ul), (moved.TotalPacketsIn, moved.TotalPacketsOut, moved.TotalBlockedPackets, moved.HourBlockedPackets));
+            // One tick of about a second lies between the two samples.
+            Assert.InRange(moved.InboundPps, 250, 550);
+            Assert.InRange(moved.OutboundPps / moved.InboundPps, 0.599, 0.601);
+            Assert.InRange(moved.BlockedPps / moved.InboundPps, 0.0399, 0.0401);
+            Assert.Equal(moved.InboundPps, monitor.GetHistory()[^1].InboundPps);
+
+            Assert.True(driver.Stop().Success);
+            TrafficSnapshot? down = null;
+            await SampleAsync(monitor, 1, _ => down = monitor.GetSnapshot());
+            Assert.False(down!.DriverAvailable);
+            Assert.Equal((0d, 0ul), (down.InboundPps, down.TotalPacketsIn));
+        }
+        finally
+        {
+            driver.Stop();
+            driver.Uninstall();
         }
     }
 
