@@ -15,7 +15,7 @@ public class LogRecordTests
     };
 
     [Fact]
-    public void LogsPageReadsBackAfterRestart()
+    public async Task LogsPageReadsBackAfterRestart()
     {
         var logs = AppServices.Create().Logs;
         logs.AppendOperation("测试操作", "对象,带逗号", "成功");
@@ -23,7 +23,7 @@ public class LogRecordTests
         logs.Flush();
 
         var reloaded = new LogStore();
-        reloaded.LoadTailAsync().Wait();
+        await reloaded.LoadTailAsync();
 
         var op = reloaded.SnapshotOperations().Last(o => o.Action == "测试操作");
         Assert.Equal("对象,带逗号", op.Target);
