@@ -90,8 +90,8 @@ public partial class ConfirmDialog : Window
     }
 
     /// <summary>
-    /// While CanClose is false every close request is cancelled (Escape, Alt+F4, Cancel and the
-    /// header close button); Ok sets it back to true, so Ok always closes the dialog.
+    /// While CanClose is false every close request is cancelled (Escape, Cancel, the header close
+    /// button) except OK, which sets it back to true before closing.
     /// </summary>
     protected override void OnClosing(CancelEventArgs e)
     {
@@ -108,8 +108,8 @@ public partial class ConfirmDialog : Window
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
-        // Setting DialogResult is only allowed when the window was opened with ShowDialog.
         CanClose = true;
+        // Setting DialogResult is only allowed when the window was opened with ShowDialog.
         DialogResult = true;
         Close();
     }
