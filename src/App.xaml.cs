@@ -80,12 +80,12 @@ public partial class App : Application
         var result = await updater.CheckAsync(services.Store.Settings.UpdateUrl);
         if (result.Success && updater.Latest == null)
         {
-            ToastService.Info("当前已是最新版本 v" + UpdateService.CurrentVersion + "。");
+            ToastService.Info(result.Message);
             return;
         }
         if (result.Success)
         {
-            if (notice) DialogService.ForceUpdateNotice("发现新版本", "发现新版本 v" + updater.Latest.Version + "，将立即下载并完成更新。");
+            if (notice) DialogService.ForceUpdateNotice("发现新版本", result.Message + "将立即下载、校验并完成更新，随后程序自动重启。");
             result = await updater.DownloadAsync();
             if (result.Success) result = updater.Apply();
             if (result.Success)
@@ -94,6 +94,6 @@ public partial class App : Application
                 return;
             }
         }
-        ToastService.Error("更新失败：" + result.Message);
+        ToastService.Error(result.Message);
     }
 }

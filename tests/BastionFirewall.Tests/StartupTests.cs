@@ -1,10 +1,135 @@
+using System.Reflection;
+using Bastion.Firewall;
+using BastionFirewall.Models;
 using BastionFirewall.Services;
 
 namespace BastionFirewall.Tests;
 
-/// <summary>What the App's start-up joins below the windows: licence import refusals.</summary>
+/// <summary>
+/// What App start-up joins, below the windows: AppServices.InitializeAsync with a saved protection
+/// state, the --readonly switch (AppServices.ReadOnlyMode) and the licence import behind the prompt.
+/// </summary>
 public class StartupTests
 {
+    private static string MakeSysFile()
+    {
+        var path = Path.Combine(TestEnvironment.DataDir, "BastionFw-" + Guid.NewGuid().ToString("N") + ".sys");
+        File.WriteAllBytes(path, new byte[] { 0x4D, 0x5A });
+        return path;
+    }
+
+    private static T Device<T>(AppServices services, Func<BastionClient, T> call)
+    {
+        Assert.True(services.Driver.TryExecute(call, out var value, out var error), error);
+        return value;
+    }
+
+    /// <summary>
+    /// The App runs InitializeAsync once at start-up; AppServices is shared by the whole test run
+    /// and skips a second run, so each test here clears its "initialised" flag to start up again.
+    /// </summary>
+    private static Task<OperationResult> StartUpAsync(AppServices services)
+    {
+        typeof(AppServices).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(services, false);
+        return services.InitializeAsync();
+    }
+
+    /// <summary>Saves the start-up settings the way the Settings page does (persisted, so Load reads them back).</summary>
+    private static void SaveStartSettings(AppServices services, bool policyEnabled, bool autoRestore) =>
+        services.Store.UpdateSettings(c => { c.PolicyEnabled = policyEnabled; c.AutoRestorePolicy = autoRestore; }, true);
+
+    private static async Task RemoveDriverAsync(AppServices services, bool autoRestore)
+    {
+        AppServices.ReadOnlyMode = false;
+        await services.UninstallDriverAsync();
+        File.Delete(AppPaths.InstalledDriverPath);
+        SaveStartSettings(services, false, autoRestore);
+    }
+
+    [Fact]
+    public async Task StartUp_WithAutoRestoreAndSavedProtection_RestoresProtectionOnTheDriver()
+    {
+        var services = AppServices.Create();
+        await services.InitializeAsync();
+        var autoRestore = services.Store.Settings.AutoRestorePolicy;
+        Assert.True((await services.InstallDriverAsync(MakeSysFile(), false)).Success);
+        try
+        {
+            Assert.True((await services.StartDriverAsync()).Success);
+            Assert.Equal(0u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            SaveStartSettings(services, policyEnabled: true, autoRestore: true);
+
+            var result = await StartUpAsync(services);
+
+            Assert.True(result.Success, result.Message);
+            Assert.Contains("已恢复上次防护状态", result.Message);
+            Assert.True(services.PolicyEnabled);
+            Assert.Equal(1u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            Assert.True(services.Events.IsRunning);
+
+            // Without AutoRestorePolicy the saved state is not restored, and the settings follow the driver.
+            SaveStartSettings(services, policyEnabled: true, autoRestore: false);
+            Assert.True((await StartUpAsync(services)).Success);
+            Assert.False(services.PolicyEnabled);
+            Assert.Equal(0u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            Assert.False(services.Store.Settings.PolicyEnabled);
+        }
+        finally
+        {
+            await RemoveDriverAsync(services, autoRestore);
+        }
+    }
+
+    [Fact]
+    public async Task ReadOnlyMode_StartUpAndSyncPushNothing_AndProtectionIsRefused()
+    {
+        var services = AppServices.Create();
+        await services.InitializeAsync();
+        var autoRestore = services.Store.Settings.AutoRestorePolicy;
+        SaveStartSettings(services, policyEnabled: true, autoRestore: true);
+        // Loaded outside the app, so the device starts empty and nothing has been pushed to it yet.
+        Assert.True(services.Driver.Install(MakeSysFile(), false).Success);
+        const string ip = "203.0.113.61";
+        const int port = 18443;
+        try
+        {
+            Assert.True(services.Driver.Start().Success);
+            AppServices.ReadOnlyMode = true;
+            var configBefore = File.ReadAllText(AppPaths.ConfigFile);
+
+            var init = await StartUpAsync(services);
+
+            Assert.True(init.Success, init.Message);
+            Assert.Contains("只读浏览模式", init.Message);
+            Assert.True(services.DriverReady);
+            Assert.False(services.PolicyEnabled);
+            Assert.Equal(configBefore, File.ReadAllText(AppPaths.ConfigFile));
+
+            services.Store.AddIps(1u, new[] { ip });
+            services.Store.AddPorts(new[] { port.ToString() }, "manual");
+            var sync = await services.SyncAllAsync();
+            var start = await services.StartPolicyAsync();
+            await Task.Delay(300);   // list and port changes are pushed fire-and-forget when they are pushed
+
+            Assert.False(sync.Success);
+            Assert.Contains("只读浏览模式", sync.Message);
+            Assert.False(start.Success);
+            Assert.Contains("只读浏览模式", start.Message);
+            Assert.False(services.PolicyEnabled);
+            var counts = Device(services, c => c.GetListCounts());
+            Assert.Equal((0u, 0u), (counts.WhitelistCount, counts.BlacklistCount));
+            Assert.Empty(Device(services, c => c.GetPorts()).AllowedPorts);
+            Assert.Equal(0u, Device(services, c => c.GetConfig()).PolicyEnabled);
+        }
+        finally
+        {
+            AppServices.ReadOnlyMode = false;
+            services.Store.RemoveIps(1u, new[] { ip });
+            services.Store.RemovePorts(new[] { port });
+            await RemoveDriverAsync(services, autoRestore);
+        }
+    }
+
     /// <summary>A licence file with the fields LicenseService reads; never a valid one (no key is made).</summary>
     private static string LicenseFile(string machine, string sig)
     {
