@@ -3,18 +3,13 @@ using System.Net;
 using Bastion.Firewall;
 using BastionFirewall.Models;
 using BastionFirewall.Services;
+using static BastionFirewall.Tests.TestEnvironment;
 
 namespace BastionFirewall.Tests;
 
 /// <summary>The driver's jobs against the stand-in service control manager and device.</summary>
 public class DriverTests
 {
-    private static string MakeSysFile()
-    {
-        var path = Path.Combine(TestEnvironment.DataDir, "BastionFw-" + Guid.NewGuid().ToString("N") + ".sys");
-        File.WriteAllBytes(path, new byte[] { 0x4D, 0x5A });
-        return path;
-    }
 
     private static async Task<T> WaitFor<T>(Func<T> read, Func<T, bool> done, int timeoutMs = 5000)
     {
@@ -28,34 +23,10 @@ public class DriverTests
         return value;
     }
 
-    private static T Device<T>(DriverService driver, Func<BastionClient, T> call)
-    {
-        Assert.True(driver.TryExecute(call, out var value, out var error), error);
-        return value;
-    }
-
     private static IpRecord Ip(string ip, uint source = 0) => new() { Ip = ip, Source = source };
 
     private static BastionEvent Event(string ip, uint type, uint reason) =>
         new() { Type = type, Reason = reason, Key = BastionIpKey.From(IPAddress.Parse(ip)), LocalPort = 3389, RemotePort = 50000 };
-
-    /// <summary>Installs and starts the stand-in driver through the app, as the Driver page does.</summary>
-    private static async Task<AppServices> StartDriverAsync()
-    {
-        var services = AppServices.Create();
-        await services.InitializeAsync();
-        var install = await services.InstallDriverAsync(MakeSysFile(), false);
-        Assert.True(install.Success, install.Message);
-        var start = await services.StartDriverAsync();
-        Assert.True(start.Success, start.Message);
-        return services;
-    }
-
-    private static async Task RemoveDriverAsync(AppServices services)
-    {
-        await services.UninstallDriverAsync();
-        File.Delete(AppPaths.InstalledDriverPath);
-    }
 
     [Fact]
     public async Task InstallAndStart_MakeTheDriverReady_AndTheFullSyncLeavesTheStoreInTheDevice()
@@ -187,7 +158,7 @@ public class DriverTests
         await services.InitializeAsync();
         try
         {
-            Assert.True((await services.InstallDriverAsync(MakeSysFile(), false)).Success);
+            Assert.True((await services.InstallDriverAsync(SysFile(), false)).Success);
             File.Delete(AppPaths.InstalledDriverPath);
 
             var start = await services.StartDriverAsync();
@@ -206,7 +177,7 @@ public class DriverTests
     public async Task FullSync_SendsEveryBatch_ReplacesOldLists_AndHandsOverEventsReadBetweenBatches()
     {
         var driver = new DriverService();
-        Assert.True(driver.Install(MakeSysFile(), false).Success);
+        Assert.True(driver.Install(SysFile(), false).Success);
         try
         {
             Assert.True(driver.Start().Success);
@@ -258,7 +229,7 @@ public class DriverTests
         Assert.Contains(new Win32Exception(1060).Message, notInstalled.Message);
         Assert.False(driver.Install(Path.Combine(TestEnvironment.DataDir, "missing.sys"), false).Success);
 
-        Assert.True(driver.Install(MakeSysFile(), true).Success);
+        Assert.True(driver.Install(SysFile(), true).Success);
         try
         {
             state = await driver.QueryStateAsync();
@@ -274,7 +245,7 @@ public class DriverTests
             Assert.Contains(new Win32Exception(2).Message, error);
             Assert.False((await driver.PushConfigAsync(default)).Success);
 
-            var again = driver.Install(MakeSysFile(), false);
+            var again = driver.Install(SysFile(), false);
             Assert.False(again.Success);
             Assert.Contains(new Win32Exception(1073).Message, again.Message);
 

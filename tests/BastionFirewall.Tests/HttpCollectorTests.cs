@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using BastionFirewall.Models;
 using BastionFirewall.Services;
+using static BastionFirewall.Tests.TestEnvironment;
 
 namespace BastionFirewall.Tests;
 
@@ -9,15 +10,6 @@ namespace BastionFirewall.Tests;
 public class HttpCollectorTests
 {
     private const string Visitor = "127.0.0.2";
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>An HttpClient whose sockets are bound to 127.0.0.2, the way SelfCheckRunner visits the collector.</summary>
     private static HttpClient VisitorClient() => new(new SocketsHttpHandler

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BastionFirewall.Services;
+using static BastionFirewall.Tests.TestEnvironment;
 
 namespace BastionFirewall.Tests;
 
@@ -9,15 +10,9 @@ public class SelfCheckTests
     [Fact]
     public async Task SelfCheckPassesEveryItem()
     {
-        var services = AppServices.Create();
-        await services.InitializeAsync();
-        var sys = Path.Combine(TestEnvironment.DataDir, "selfcheck-BastionFw.sys");
-        File.WriteAllBytes(sys, new byte[] { 0x4D, 0x5A });
-        Assert.True((await services.InstallDriverAsync(sys, false)).Success);
+        var services = await StartDriverAsync();
         try
         {
-            Assert.True((await services.StartDriverAsync()).Success);
-
             var result = await SelfCheckRunner.RunAsync(services);
 
             using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppPaths.Root, "selftest-report.json")));
@@ -31,8 +26,7 @@ public class SelfCheckTests
         }
         finally
         {
-            await services.UninstallDriverAsync();
-            File.Delete(AppPaths.InstalledDriverPath);
+            await RemoveDriverAsync(services);
         }
     }
 }

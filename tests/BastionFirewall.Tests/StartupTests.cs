@@ -2,6 +2,7 @@ using System.Reflection;
 using Bastion.Firewall;
 using BastionFirewall.Models;
 using BastionFirewall.Services;
+using static BastionFirewall.Tests.TestEnvironment;
 
 namespace BastionFirewall.Tests;
 
@@ -11,18 +12,6 @@ namespace BastionFirewall.Tests;
 /// </summary>
 public class StartupTests
 {
-    private static string MakeSysFile()
-    {
-        var path = Path.Combine(TestEnvironment.DataDir, "BastionFw-" + Guid.NewGuid().ToString("N") + ".sys");
-        File.WriteAllBytes(path, new byte[] { 0x4D, 0x5A });
-        return path;
-    }
-
-    private static T Device<T>(AppServices services, Func<BastionClient, T> call)
-    {
-        Assert.True(services.Driver.TryExecute(call, out var value, out var error), error);
-        return value;
-    }
 
     /// <summary>
     /// The App runs InitializeAsync once at start-up; AppServices is shared by the whole test run
@@ -40,23 +29,18 @@ public class StartupTests
 
     private static async Task RemoveDriverAsync(AppServices services, bool autoRestore)
     {
-        AppServices.ReadOnlyMode = false;
-        await services.UninstallDriverAsync();
-        File.Delete(AppPaths.InstalledDriverPath);
+        await TestEnvironment.RemoveDriverAsync(services);
         SaveStartSettings(services, false, autoRestore);
     }
 
     [Fact]
     public async Task StartUp_WithAutoRestoreAndSavedProtection_RestoresProtectionOnTheDriver()
     {
-        var services = AppServices.Create();
-        await services.InitializeAsync();
+        var services = await StartDriverAsync();
         var autoRestore = services.Store.Settings.AutoRestorePolicy;
-        Assert.True((await services.InstallDriverAsync(MakeSysFile(), false)).Success);
         try
         {
-            Assert.True((await services.StartDriverAsync()).Success);
-            Assert.Equal(0u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            Assert.Equal(0u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
             SaveStartSettings(services, policyEnabled: true, autoRestore: true);
 
             var result = await StartUpAsync(services);
@@ -64,14 +48,14 @@ public class StartupTests
             Assert.True(result.Success, result.Message);
             Assert.Contains("已恢复上次防护状态", result.Message);
             Assert.True(services.PolicyEnabled);
-            Assert.Equal(1u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            Assert.Equal(1u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
             Assert.True(services.Events.IsRunning);
 
             // Without AutoRestorePolicy the saved state is not restored, and the settings follow the driver.
             SaveStartSettings(services, policyEnabled: true, autoRestore: false);
             Assert.True((await StartUpAsync(services)).Success);
             Assert.False(services.PolicyEnabled);
-            Assert.Equal(0u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            Assert.Equal(0u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
             Assert.False(services.Store.Settings.PolicyEnabled);
         }
         finally
@@ -88,7 +72,7 @@ public class StartupTests
         var autoRestore = services.Store.Settings.AutoRestorePolicy;
         SaveStartSettings(services, policyEnabled: true, autoRestore: true);
         // Loaded outside the app, so the device starts empty and nothing has been pushed to it yet.
-        Assert.True(services.Driver.Install(MakeSysFile(), false).Success);
+        Assert.True(services.Driver.Install(SysFile(), false).Success);
         const string ip = "203.0.113.61";
         const int port = 18443;
         try
@@ -116,10 +100,10 @@ public class StartupTests
             Assert.False(start.Success);
             Assert.Contains("只读浏览模式", start.Message);
             Assert.False(services.PolicyEnabled);
-            var counts = Device(services, c => c.GetListCounts());
+            var counts = Device(services.Driver, c => c.GetListCounts());
             Assert.Equal((0u, 0u), (counts.WhitelistCount, counts.BlacklistCount));
-            Assert.Empty(Device(services, c => c.GetPorts()).AllowedPorts);
-            Assert.Equal(0u, Device(services, c => c.GetConfig()).PolicyEnabled);
+            Assert.Empty(Device(services.Driver, c => c.GetPorts()).AllowedPorts);
+            Assert.Equal(0u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
         }
         finally
         {

@@ -40,9 +40,7 @@ public sealed class TrafficMonitorTests
     public async Task DriverCounters_BecomeRatesAndTotals_UnavailableOnceStopped()
     {
         var driver = AppServices.Create().Driver;
-        var sys = Path.Combine(TestEnvironment.DataDir, "BastionFw-traffic.sys");
-        File.WriteAllBytes(sys, new byte[] { 0x4D, 0x5A });
-        Assert.True(driver.Install(sys, false).Success);
+        Assert.True(driver.Install(TestEnvironment.SysFile(), false).Success);
         try
         {
             Assert.True(driver.Start().Success);

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using BastionFirewall.Services;
+using static BastionFirewall.Tests.TestEnvironment;
 
 namespace BastionFirewall.Tests;
 
@@ -32,15 +33,6 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     public void Dispose() => _listener.Close();
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     private string Serve(string path, byte[] body)
     {
