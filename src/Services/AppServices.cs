@@ -197,6 +197,8 @@ public sealed class AppServices
                 var syncRes = await SyncAllAsync().ConfigureAwait(true);
                 if (!syncRes.Success)
                 {
+                    // The driver was not configured, so protection is not running.
+                    PolicyEnabled = false;
                     messages.Add(syncRes.Message);
                 }
                 else

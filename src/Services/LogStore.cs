@@ -17,6 +17,9 @@ public sealed class LogStore : IDisposable
     private const int BlockTrimChunk = 2000;
 
     private readonly object _gate = new();
+    // Serialises flushes and clears of the log files, so two flushes never open the same file at
+    // once and a clear never runs between a flush's copy of pending lines and its write.
+    private readonly object _fileGate = new();
     private readonly List<BlockRecord> _blocks = new();
     private readonly List<OperationRecord> _operations = new();
     private readonly List<string> _blockPending = new();
@@ -165,35 +168,38 @@ public sealed class LogStore : IDisposable
 
     private void FlushPending()
     {
-        List<string>? blocks = null;
-        List<string>? ops = null;
-        // Pending lines are taken under the lock and written outside it, so file I/O never holds
-        // _gate while appenders wait.
-        lock (_gate)
+        lock (_fileGate)
         {
-            if (_blockPending.Count > 0)
+            List<string>? blocks = null;
+            List<string>? ops = null;
+            // Pending lines are taken under the lock and written outside it, so file I/O never
+            // holds _gate while appenders wait.
+            lock (_gate)
             {
-                blocks = new List<string>(_blockPending);
-                _blockPending.Clear();
+                if (_blockPending.Count > 0)
+                {
+                    blocks = new List<string>(_blockPending);
+                    _blockPending.Clear();
+                }
+
+                if (_operationPending.Count > 0)
+                {
+                    ops = new List<string>(_operationPending);
+                    _operationPending.Clear();
+                }
             }
 
-            if (_operationPending.Count > 0)
+            try
             {
-                ops = new List<string>(_operationPending);
-                _operationPending.Clear();
+                if (blocks != null)
+                    AppendLines(AppPaths.BlocksLogFile, blocks);
+                if (ops != null)
+                    AppendLines(AppPaths.OperationsLogFile, ops);
             }
-        }
-
-        try
-        {
-            if (blocks != null)
-                AppendLines(AppPaths.BlocksLogFile, blocks);
-            if (ops != null)
-                AppendLines(AppPaths.OperationsLogFile, ops);
-        }
-        catch (Exception ex)
-        {
-            Helpers.LogFile.Write($"日志写盘失败: {ex}");
+            catch (Exception ex)
+            {
+                Helpers.LogFile.Write($"日志写盘失败: {ex}");
+            }
         }
     }
 
@@ -286,22 +292,25 @@ public sealed class LogStore : IDisposable
 
     public void ClearBlocks()
     {
-        lock (_gate)
+        lock (_fileGate)
         {
-            _blocks.Clear();
-            // Pending lines are dropped too, so the next flush cannot write cleared records back
-            // into the emptied file.
-            _blockPending.Clear();
-        }
+            lock (_gate)
+            {
+                _blocks.Clear();
+                // Pending lines are dropped too, so the next flush cannot write cleared records
+                // back into the emptied file.
+                _blockPending.Clear();
+            }
 
-        try
-        {
-            if (File.Exists(AppPaths.BlocksLogFile))
-                File.WriteAllText(AppPaths.BlocksLogFile, string.Empty, new UTF8Encoding(false));
-        }
-        catch (Exception ex)
-        {
-            Helpers.LogFile.Write($"清空 blocks.log 失败: {ex}");
+            try
+            {
+                if (File.Exists(AppPaths.BlocksLogFile))
+                    File.WriteAllText(AppPaths.BlocksLogFile, string.Empty, new UTF8Encoding(false));
+            }
+            catch (Exception ex)
+            {
+                Helpers.LogFile.Write($"清空 blocks.log 失败: {ex}");
+            }
         }
 
         // An empty list tells listeners the blocks were cleared.
@@ -310,20 +319,23 @@ public sealed class LogStore : IDisposable
 
     public void ClearOperations()
     {
-        lock (_gate)
+        lock (_fileGate)
         {
-            _operations.Clear();
-            _operationPending.Clear();
-        }
+            lock (_gate)
+            {
+                _operations.Clear();
+                _operationPending.Clear();
+            }
 
-        try
-        {
-            if (File.Exists(AppPaths.OperationsLogFile))
-                File.WriteAllText(AppPaths.OperationsLogFile, string.Empty, new UTF8Encoding(false));
-        }
-        catch (Exception ex)
-        {
-            Helpers.LogFile.Write($"清空 operations.log 失败: {ex}");
+            try
+            {
+                if (File.Exists(AppPaths.OperationsLogFile))
+                    File.WriteAllText(AppPaths.OperationsLogFile, string.Empty, new UTF8Encoding(false));
+            }
+            catch (Exception ex)
+            {
+                Helpers.LogFile.Write($"清空 operations.log 失败: {ex}");
+            }
         }
     }
 

@@ -38,6 +38,10 @@ public static class SelfCheckRunner
         // This snapshot is taken before any change, so the later restores return to the user's
         // real policy.
         var originalPolicy = services.Store.Settings.Policy.Clone();
+        var originalPolicyEnabled = services.PolicyEnabled;
+        // The collector test edits the live collector settings, so the user's are kept here.
+        var originalCollector = services.Store.Settings.Collector.Clone();
+        var collectorWasRunning = services.Collector.IsRunning;
         var collectorStarted = false;
         try
         {
@@ -200,6 +204,19 @@ public static class SelfCheckRunner
             }
             try
             {
+                // The user's collector settings come back, and a collector that was running
+                // starts again on them.
+                services.Store.UpdateSettings(c => c.Collector = originalCollector, false);
+                if (collectorWasRunning)
+                {
+                    await services.StartCollectorAsync(false, false);
+                }
+            }
+            catch
+            {
+            }
+            try
+            {
                 // The original policy is applied again on every exit path, including after an
                 // exception, so the test values never stay active.
                 await services.ApplyPolicyAsync(originalPolicy);
@@ -209,9 +226,13 @@ public static class SelfCheckRunner
             }
             try
             {
-                // Stops protection only if it is still on. This covers exits that happened before
-                // the normal stop step ran.
-                if (services.PolicyEnabled)
+                // Protection goes back to the state it had before the self-check: started again if
+                // it was on, otherwise stopped if it is still on (an exit before the stop step).
+                if (originalPolicyEnabled && !services.PolicyEnabled)
+                {
+                    await services.StartPolicyAsync();
+                }
+                else if (!originalPolicyEnabled && services.PolicyEnabled)
                 {
                     await services.StopPolicyAsync();
                 }

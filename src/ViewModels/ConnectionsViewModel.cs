@@ -520,9 +520,10 @@ namespace BastionFirewall.ViewModels
             string firstError = null;
             foreach (string ip in ips)
             {
-                // Unlike the disconnect-only path, an unparseable entry is skipped silently here.
-                // It is counted neither as disconnected nor as failed.
-                if (!IPAddress.TryParse(ip, out IPAddress parsed))
+                // Unlike the disconnect-only path, an unparseable entry is skipped silently here,
+                // and so is an address the store refused as protected. Neither is counted as
+                // disconnected or as failed.
+                if (!IPAddress.TryParse(ip, out IPAddress parsed) || SystemInfo.IsProtectedAddress(parsed))
                 {
                     continue;
                 }

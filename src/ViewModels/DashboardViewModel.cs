@@ -274,7 +274,17 @@ public sealed class DashboardViewModel : ObservableObject, IPageViewModel, IDisp
 
 
 
-            return s.Running ? "服务 BastionFw · 设备可用" : "服务已安装，等待启动";
+            if (s.Running)
+
+            {
+
+                return s.DeviceAvailable ? "服务 BastionFw · 设备可用" : "服务 BastionFw · 设备不可用";
+
+            }
+
+
+
+            return "服务已安装，等待启动";
 
         }
 

@@ -21,6 +21,8 @@ namespace BastionFirewall.ViewModels
         private NavItem _selectedNav;
         private string _errorMessage;
         private DispatcherTimer _errorTimer;
+        // Held in a field so the forced-exit timer cannot be collected before it fires.
+        private System.Threading.Timer? _exitTimer;
         private bool _disposed;
         /// <summary>
         /// Starts true so the initializing state is already set before InitializeAsync runs. Its
@@ -357,7 +359,7 @@ namespace BastionFirewall.ViewModels
                     UiThread.Post(() => { try { app.Shutdown(); } catch { } });
                 try
                 {
-                    _ = new System.Threading.Timer(_ =>
+                    _exitTimer = new System.Threading.Timer(_ =>
                     {
                         try { Environment.Exit(0); } catch { }
                     }, null, 4000, System.Threading.Timeout.Infinite);

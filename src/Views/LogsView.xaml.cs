@@ -128,9 +128,10 @@ public partial class LogsView : UserControl
             var failed = 0;
             string? lastError = null;
 
-            // Existing connections are cut only for blacklist additions, and only for IPv4
-            // addresses. An IPv6 address is listed, but its connections stay open.
-            if (listType == 0 && IPAddress.TryParse(ip, out var ipAddr) && ipAddr.AddressFamily == AddressFamily.InterNetwork)
+            // Existing connections are cut only for blacklist additions, only for IPv4 addresses
+            // and never for an address the store refused as protected. An IPv6 address is listed,
+            // but its connections stay open.
+            if (listType == 0 && result.Protected == 0 && IPAddress.TryParse(ip, out var ipAddr) && ipAddr.AddressFamily == AddressFamily.InterNetwork)
             {
                 try
                 {

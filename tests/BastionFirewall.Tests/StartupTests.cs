@@ -57,6 +57,17 @@ public class StartupTests
             Assert.False(services.PolicyEnabled);
             Assert.Equal(0u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
             Assert.False(services.Store.Settings.PolicyEnabled);
+
+            // A full sync the driver refuses (more allowed ports than it holds) restores nothing,
+            // in the app, on the driver or in the saved settings.
+            var ports = Enumerable.Range(20000, BastionIoctl.MaxPortsPerKind + 1).ToList();
+            services.Store.AddPorts(ports.Select(p => p.ToString()), "manual");
+            SaveStartSettings(services, policyEnabled: true, autoRestore: true);
+            await StartUpAsync(services);
+            services.Store.RemovePorts(ports);
+            Assert.False(services.PolicyEnabled);
+            Assert.Equal(0u, Device(services.Driver, c => c.GetConfig()).PolicyEnabled);
+            Assert.False(services.Store.Settings.PolicyEnabled);
         }
         finally
         {
