@@ -868,7 +868,7 @@ public sealed class AppServices
                 if (SystemInfo.IsLoopback(addr)) continue;   // 回环地址不占位
                 // Loopback addresses are skipped before the cap is checked, so they never use one
                 // of the 128 slots. Addresses beyond 128 are dropped without a log entry.
-                if (keys.Count >= 128) break;
+                if (keys.Count >= BastionIoctl.MaxLocalIps) break;
                 keys.Add(BastionIpKey.From(addr));
             }
         }

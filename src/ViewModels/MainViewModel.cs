@@ -220,7 +220,7 @@ namespace BastionFirewall.ViewModels
 
         public bool HasError => !string.IsNullOrWhiteSpace(_errorMessage);
 
-        public string VersionText => "v1.6.11";
+        public string VersionText => "v" + UpdateService.CurrentVersion;
         public string FooterText => "示例软件工作室";
 
         public string TrafficInText => "↓ " + _services.Traffic.GetSnapshot().InboundPps.ToString("N0") + " 包/秒";

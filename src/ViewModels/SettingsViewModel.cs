@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Bastion.Firewall;
 using BastionFirewall.Helpers;
 using BastionFirewall.Models;
 using BastionFirewall.Services;
@@ -286,7 +287,7 @@ namespace BastionFirewall.ViewModels
         public string UpdateSourceText => "https://update.example/update/fhq.json";
 
         public string UpdateInfoText =>
-            "当前版本 v1.6.11。本软件为强制静默更新：检测到新版本后会在后台自动下载并校验，随后自动完成更新并重启，全程无弹窗、无需人工确认。";
+            "当前版本 v" + UpdateService.CurrentVersion + "。本软件为强制静默更新：检测到新版本后会在后台自动下载并校验，随后自动完成更新并重启，全程无弹窗、无需人工确认。";
 
         #endregion
 
@@ -333,11 +334,11 @@ namespace BastionFirewall.ViewModels
         #region 绑定属性 - 关于
 
         public string ProductNameText => "迈越防火墙（Welrenix Firewall）";
-        public string VersionText => "1.6.11";
+        public string VersionText => UpdateService.CurrentVersion;
         /// <summary>
         /// 0x00010000 formatted as X8 gives "00010000", so the text reads "1.0（0x00010000）".
         /// </summary>
-        public string ProtocolText => "1.0（0x" + 0x00010000u.ToString("X8") + "）";
+        public string ProtocolText => "1.0（0x" + BastionIoctl.ProtocolVersion.ToString("X8") + "）";
         public string DriverPathText => AppPaths.DefaultDriverPath;
         public string InstalledDriverPathText => AppPaths.InstalledDriverPath;
         public string DataDirText => AppPaths.Root;

@@ -24,7 +24,7 @@ internal static partial class NativeMethods
         if (pTcpTable == IntPtr.Zero || pdwSize < needed)
         {
             pdwSize = needed;
-            return 122; // ERROR_INSUFFICIENT_BUFFER
+            return ERROR_INSUFFICIENT_BUFFER;
         }
 
         var owners = SocketOwners();

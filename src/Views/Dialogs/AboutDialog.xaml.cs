@@ -18,7 +18,7 @@ public partial class AboutDialog : Window
             DataDirText.Text = "-";
         }
 
-        VersionText.Text = "1.6.11";
+        VersionText.Text = UpdateService.CurrentVersion;
 
         // Escape closes the dialog.
         PreviewKeyDown += (s, e) =>
