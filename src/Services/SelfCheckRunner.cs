@@ -60,8 +60,7 @@ public static class SelfCheckRunner
             Add(report, "驱动运行中", true, services.DriverState.Summary);
             Add(report, "GET_STATUS 读取", baselineStatus.HasValue,
                 baselineStatus.HasValue ? $"协议版本 0x{baselineStatus.Value.ProtocolVersion:X8}，运行 {baselineStatus.Value.UptimeSeconds}s" : "读取失败");
-            var counts0 = GetListCounts(services);
-            var ports0 = GetPorts(services);
+            var baselineCounts = GetListCounts(services);
 
             var start = await services.StartPolicyAsync().ConfigureAwait(false);
             var started = WaitUntil(() =>
@@ -79,19 +78,19 @@ public static class SelfCheckRunner
                 // The test counts an increase over the baseline, because the lists may already
                 // hold entries. If the baseline read failed, it counts as 0, so any nonzero count
                 // passes.
-                return c.HasValue && c.Value.WhitelistCount > (counts0?.WhitelistCount ?? 0);
+                return c.HasValue && c.Value.WhitelistCount > (baselineCounts?.WhitelistCount ?? 0);
             });
-            var c1 = GetListCounts(services);
-            Add(report, "白名单 ADD_IPS 增量下发", whiteAdded, c1.HasValue ? $"驱动白名单={c1.Value.WhitelistCount}" : "GET_LIST_COUNTS 失败");
+            var whiteCounts = GetListCounts(services);
+            Add(report, "白名单 ADD_IPS 增量下发", whiteAdded, whiteCounts.HasValue ? $"驱动白名单={whiteCounts.Value.WhitelistCount}" : "GET_LIST_COUNTS 失败");
 
             services.Store.AddIps(0, new[] { BlacklistTestIp });
             var blackAdded = WaitUntil(() =>
             {
                 var c = GetListCounts(services);
-                return c.HasValue && c.Value.BlacklistCount > (counts0?.BlacklistCount ?? 0);
+                return c.HasValue && c.Value.BlacklistCount > (baselineCounts?.BlacklistCount ?? 0);
             });
-            var c2 = GetListCounts(services);
-            Add(report, "黑名单 ADD_IPS 增量下发", blackAdded, c2.HasValue ? $"驱动黑名单={c2.Value.BlacklistCount}" : "GET_LIST_COUNTS 失败");
+            var blackCounts = GetListCounts(services);
+            Add(report, "黑名单 ADD_IPS 增量下发", blackAdded, blackCounts.HasValue ? $"驱动黑名单={blackCounts.Value.BlacklistCount}" : "GET_LIST_COUNTS 失败");
 
             services.Store.AddPorts(new[] { TestPort.ToString() }, "manual");
             var portAdded = WaitUntil(() =>
@@ -143,8 +142,8 @@ public static class SelfCheckRunner
                 return p != null && c.HasValue
                     && !p.AllowedPorts.Contains(TestPort)
                     && !p.HoneypotPorts.Contains(TestHoneypot)
-                    && c.Value.WhitelistCount <= (counts0?.WhitelistCount ?? 0)
-                    && c.Value.BlacklistCount <= (counts0?.BlacklistCount ?? 0);
+                    && c.Value.WhitelistCount <= (baselineCounts?.WhitelistCount ?? 0)
+                    && c.Value.BlacklistCount <= (baselineCounts?.BlacklistCount ?? 0);
             }, 4000);
             Add(report, "测试数据清理（DEL_IPS/PORT_OP DEL）", cleaned, cleaned ? "驱动计数已恢复" : "驱动计数未恢复");
 
