@@ -146,8 +146,7 @@ public sealed class AppServices
                 if (DriverReady)
                 {
                     // 只读读取一次驱动实际配置，用于 UI 状态展示，不写驱动
-                    var cfgRes = Driver.TryExecute(c => c.GetConfig(), out var c0, out _);
-                    if (cfgRes) PolicyEnabled = c0.PolicyEnabled == 1;
+                    if (Driver.TryExecute(c => c.GetConfig(), out var config, out _)) PolicyEnabled = config.PolicyEnabled == 1;
                 }
                 _initialized = true;
                 messages.Add("只读浏览模式：不同步驱动配置，不启动事件轮询");
