@@ -315,9 +315,9 @@ public sealed class DashboardViewModel : ObservableObject, IPageViewModel, IDisp
 
             // 兜底：无驱动快照时，按会话拦截记录统计（不计类型 5、6）
 
-            var ipCount = _services.Logs.SnapshotBlocks().Count(b => b.Type != 5u && b.Type != 6u);
+            var blockCount = _services.Logs.SnapshotBlocks().Count(b => b.Type != 5u && b.Type != 6u);
 
-            return ipCount.ToString("N0");
+            return blockCount.ToString("N0");
 
         }
 
