@@ -144,7 +144,7 @@ namespace BastionFirewall.ViewModels
         /// <summary>白/黑名单页各自独立的 RadioButton 分组名（来源筛选）。</summary>
         public string SourceFilterGroupName => IsWhitelist ? "IpSourceFilterWhite" : "IpSourceFilterBlack";
 
-        /// <summary>切换来源筛选后通知 5 个 IsXXX RadioButton 同步自身选中状态。</summary>
+        /// <summary>切换来源筛选后通知 5 个 IsSource* RadioButton 同步自身选中状态。</summary>
         private void RaiseSourceFilterState()
         {
             OnPropertyChanged(nameof(IsSourceAll));
@@ -191,13 +191,13 @@ namespace BastionFirewall.ViewModels
         public int CurrentPage
         {
             get => _currentPage;
-            private set { if (SetProperty(ref _currentPage, value)) { OnPropertyChanged(nameof(PageInfoText)); OnPropertyChanged(nameof(CanGoPrev)); OnPropertyChanged(nameof(CanGoNext)); CommandManager_Invalidate(); } }
+            private set { if (SetProperty(ref _currentPage, value)) { OnPropertyChanged(nameof(PageInfoText)); OnPropertyChanged(nameof(CanGoPrev)); OnPropertyChanged(nameof(CanGoNext)); InvalidateCommands(); } }
         }
         private int _totalPages = 1;
         public int TotalPages
         {
             get => _totalPages;
-            private set { if (SetProperty(ref _totalPages, value)) { OnPropertyChanged(nameof(PageInfoText)); OnPropertyChanged(nameof(CanGoNext)); CommandManager_Invalidate(); } }
+            private set { if (SetProperty(ref _totalPages, value)) { OnPropertyChanged(nameof(PageInfoText)); OnPropertyChanged(nameof(CanGoNext)); InvalidateCommands(); } }
         }
         public int FilteredCount => _filtered.Count;
         public string TotalCountText => _all.Length.ToString("N0") + " 个 IP";
@@ -288,7 +288,7 @@ namespace BastionFirewall.ViewModels
             OnPropertyChanged(nameof(CanGoPrev));
             OnPropertyChanged(nameof(CanGoNext));
             OnPropertyChanged(nameof(EmptyText));
-            CommandManager_Invalidate();
+            InvalidateCommands();
         }
 
         // ------------------------------------------------------------------
@@ -307,11 +307,10 @@ namespace BastionFirewall.ViewModels
             // Handles CRLF, CR and LF line endings, and drops blank lines.
             var lines = text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             IpAddResult res = _services.Store.AddIps(_listType, lines, 0u, null);
-            string listName = IsWhitelist ? "白名单" : "黑名单";
-            _services.LogOperation("添加" + listName + "IP", res.Describe(), res.Added > 0 ? "成功" : "无新增");
+            _services.LogOperation("添加" + ListName + "IP", res.Describe(), res.Added > 0 ? "成功" : "无新增");
             if (res.Added > 0)
             {
-                ToastService.Success($"已添加 {res.Added} 个 IP 到{listName}。"
+                ToastService.Success($"已添加 {res.Added} 个 IP 到{ListName}。"
                     + (res.Invalid > 0 ? $"（忽略无效 {res.Invalid} 个）" : string.Empty)
                     + (res.Protected > 0 ? $"（拒绝受保护地址 {res.Protected} 个）" : string.Empty)
                     + (res.RemovedFromOpposite > 0 ? $"（已从{(IsWhitelist ? "黑名单" : "白名单")}移除同名 IP {res.RemovedFromOpposite} 个）" : string.Empty));
@@ -485,7 +484,7 @@ namespace BastionFirewall.ViewModels
             UiThread.Post(ReloadFromStore);
         }
 
-        private void CommandManager_Invalidate()
+        private void InvalidateCommands()
         {
             // Asks WPF to re-evaluate CanExecute, so the Prev/Next predicates see the new page
             // values.
